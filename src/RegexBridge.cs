@@ -198,10 +198,11 @@ public static partial class RegexBridge
                 var cursor = 0;
                 try
                 {
-                    // With the 'r' flag, matches arrive from right to left. Sorting by start lets
-                    // the cursor only move forward, so each gap of subject text is copied exactly
-                    // once.
-                    foreach (var record in records.OrderBy(record => record.Span.Start))
+                    // With the 'r' flag, matches arrive from right to left. Sorting by start, and an
+                    // empty match before a longer one at the same start, lets the cursor only move
+                    // forward, so each gap of subject text is copied exactly once.
+                    foreach (var record in records.OrderBy(record => record.Span.Start)
+                        .ThenBy(record => record.Span.End))
                     {
                         // This copies the unmatched text between the previous match's end and this
                         // match's start. It is empty when the matches are adjacent.
@@ -283,9 +284,10 @@ public static partial class RegexBridge
 
     private static int RequiredInt(JsonElement root, string name)
     {
-        // TryGetInt32 rejects fractions and values outside the Int32 range, so these become
-        // invalid-json failures.
-        if (!root.TryGetProperty(name, out var value) || !value.TryGetInt32(out var result))
+        // A value that is not a number, and one that TryGetInt32 rejects (fractions and values
+        // outside the Int32 range), become invalid-json failures.
+        if (!root.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.Number ||
+            !value.TryGetInt32(out var result))
         {
             throw new JsonException(name + " must be a 32-bit integer.");
         }

@@ -74,13 +74,15 @@ test("replace: the template's references and literals", async () => {
 });
 
 test("replace: the byte limit stops before a whole character, 'r' keeps subject order", async () => {
-    const { answers: [truncated, rightToLeft] } = await bridge(
+    const { answers: [truncated, rightToLeft, emptyAtSameStart] } = await bridge(
         replace("z", "ab\u20ac", "", "g", { maximumOutputBytes: 4 }),
-        replace("a", "a1a2", "[$&]", "gr"));
+        replace("a", "a1a2", "[$&]", "gr"),
+        replace("a*", "baa", "X", "gr"));
     assert.equal(decoded(truncated), "ab");
     assert.equal(truncated.outputBytes, 2);
     assert.equal(truncated.outputTruncated, true);
     assert.equal(decoded(rightToLeft), "[a]1[a]2");
+    assert.equal(decoded(emptyAtSameStart), "XbXX");
 });
 
 test("failures: each with its phase and code", async () => {
