@@ -113,7 +113,7 @@ public static partial class RegexBridge
             var presentNumbers = groupNumbers.ToHashSet();
             // Group 0 and names that are only digits are dropped. What remains are the named
             // groups, paired with their numbers and sorted by number.
-            var positionalNames = expression.GetGroupNames()
+            var groupNames = expression.GetGroupNames()
                 .Select(name => (name, number: expression.GroupNumberFromName(name)))
                 .Where(item => item.number > 0 && !int.TryParse(
                     item.name, NumberStyles.None, CultureInfo.InvariantCulture, out _))
@@ -226,7 +226,7 @@ public static partial class RegexBridge
                 }
             }
 
-            return Success(groupCount, positionalNames, records, resultsTruncated, output);
+            return Success(groupCount, groupNames, records, resultsTruncated, output);
         }
         catch (JsonException exception)
         {
