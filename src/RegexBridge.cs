@@ -721,11 +721,11 @@ public static partial class RegexBridge
     /// </summary>
     private sealed class BoundedUtf8Output(int maximumBytes)
     {
-        private readonly ArrayBufferWriter<byte> _value = new();
+        private readonly ArrayBufferWriter<byte> _writer = new();
 
-        public int ByteCount => _value.WrittenCount;
+        public int ByteCount => _writer.WrittenCount;
         public bool Truncated { get; private set; }
-        public ReadOnlySpan<byte> Bytes => _value.WrittenSpan;
+        public ReadOnlySpan<byte> Bytes => _writer.WrittenSpan;
 
         public void Append(ReadOnlySpan<char> value)
         {
@@ -752,9 +752,9 @@ public static partial class RegexBridge
                     Truncated = true;
                     return;
                 }
-                var buffer = _value.GetSpan(encodedLength);
+                var buffer = _writer.GetSpan(encodedLength);
                 var produced = rune.EncodeToUtf8(buffer);
-                _value.Advance(produced);
+                _writer.Advance(produced);
                 value = value[consumed..];
             }
         }
