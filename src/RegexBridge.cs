@@ -424,8 +424,7 @@ public static partial class RegexBridge
                     output.Append(subject.AsSpan(0, match.Index));
                     break;
                 case ReplacementTokenKind.RightPortion:
-                    var right = match.Index + match.Length;
-                    output.Append(subject.AsSpan(right));
+                    output.Append(subject.AsSpan(match.Index + match.Length));
                     break;
                 case ReplacementTokenKind.LastGroup:
                     var last = match.Groups[replacement.LastGroupNumber];
